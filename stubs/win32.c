@@ -390,11 +390,11 @@ uint32_t GetExtendedTcpTable(void *table, uint32_t *taille, int trier, uint32_t 
 		Ligne l = { 0 };
 		int lus = v6 ? sscanf(texte, " %*d: %8x%8x%8x%8x:%x %8x%8x%8x%8x:%x %x %*x:%*x %*x:%*x %*x %*d %*d %lu",
 			&l.local[0], &l.local[1], &l.local[2], &l.local[3], &l.portLocal,
-			&l.distant[0], &l.distant[1], &l.distant[2], &l.distant[3], &l.portDistant, &l.etat, &l.inode) - 12
+			&l.distant[0], &l.distant[1], &l.distant[2], &l.distant[3], &l.portDistant, &l.etat, &l.inode)
 			: sscanf(texte, " %*d: %x:%x %x:%x %x %*x:%*x %*x:%*x %*x %*d %*d %lu",
-			&l.local[0], &l.portLocal, &l.distant[0], &l.portDistant, &l.etat, &l.inode) - 6;
+			&l.local[0], &l.portLocal, &l.distant[0], &l.portDistant, &l.etat, &l.inode);
 		/* Les connexions seulement : pas d'écoute. */
-		if (lus != 0 || l.etat == 10 || l.etat > 11)
+		if (lus != (v6 ? 12 : 6) || l.etat == 10 || l.etat > 11)
 			continue;
 		if (n == max)
 			lignes = realloc(lignes, (max = max * 2 + 16) * sizeof *lignes);
