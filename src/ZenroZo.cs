@@ -80,8 +80,6 @@ internal sealed class Barre
             if (string.IsNullOrEmpty(fichier) || !File.Exists(fichier)) return false;
             DateTime d = File.GetLastWriteTimeUtc(fichier);
             if (fichier == fichierLu && d == dateLue) return false;
-            fichierLu = fichier;
-            dateLue = d;
             int[] lus = Defaut();
             using (FileStream fs = new FileStream(fichier, FileMode.Open, FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete))
@@ -90,6 +88,8 @@ internal sealed class Barre
                 string l;
                 while ((l = r.ReadLine()) != null) LireLigne(l, lus);
             }
+            fichierLu = fichier;
+            dateLue = d;
             codes = lus;
             return true;
         }
