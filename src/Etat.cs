@@ -85,7 +85,7 @@ namespace ZenroZo
 			// pas counts roughly 10 ms ticks: 50 ticks is about 500 ms, 100 about 1 s, 200 about 2
 			// s. At pas 0 all three tasks run on the first tick.
 			long pas = 0;
-			bool enJeu = false, annoncePlusTot = false, annoncePret = false;
+			bool enJeu = false, annonceSelneLia = false, annonceConnecte = false;
 			while (!fin)
 			{
 				try
@@ -107,12 +107,12 @@ namespace ZenroZo
 						Journal.Ecrire(courantJeu ? "En jeu (curseur transparent)" : "Dans un menu (curseur visible)");
 					enJeu = courantJeu;
 					// L'état du serveur, dans le journal, quand il change.
-					if (SelneLia != annoncePlusTot || Connecte != annoncePret)
+					if (SelneLia != annonceSelneLia || Connecte != annonceConnecte)
 						Journal.Ecrire("Serveur « " + Serveur + " » : " + (JournalLunar.EstSelneLia(journal.Hote) ? "SelneLia" : "pas SelneLia") + ", connexion " + (Connecte ? "ouverte" : "fermée") + " → autoclick " + (SelneLia ? "permis" : "coupé"));
 					// Remember what was announced, so the server line is written only when a value
 					// changes.
-					annoncePlusTot = SelneLia;
-					annoncePret = Connecte;
+					annonceSelneLia = SelneLia;
+					annonceConnecte = Connecte;
 				}
 				catch (Exception e)
 				{
@@ -204,17 +204,17 @@ namespace ZenroZo
 		private void Connexion1s()
 		{
 			string hote = journal.Hote;
-			bool kf = JournalLunar.EstSelneLia(hote);
+			bool hoteSelneLia = JournalLunar.EstSelneLia(hote);
 			bool ok = false;
 			uint pid = pidJeu;
 			// The connection is checked only for a SelneLia host with a known game process;
 			// otherwise both flags become false.
-			if (kf && pid != 0)
+			if (hoteSelneLia && pid != 0)
 				ok = Connexion.Ouverte(pid, journal.Port, aucuneAdresse);
 			Connecte = ok;
 			// SelneLia needs both the host name and an open connection from the game process to
 			// that port.
-			SelneLia = kf && ok;
+			SelneLia = hoteSelneLia && ok;
 		}
 
 		private static readonly List<IPAddress> aucuneAdresse = new List<IPAddress>();
