@@ -429,22 +429,22 @@ internal sealed class Crochets
                 Natif.MSLLHOOKSTRUCT s = (Natif.MSLLHOOKSTRUCT)Marshal.PtrToStructure(lParam, typeof(Natif.MSLLHOOKSTRUCT));
                 if ((s.flags & Natif.LLMHF_INJECTED) == 0)
                 {
-                    int avr = wParam.ToInt32();
-                    int bouton = avr == Natif.WM_XBUTTONDOWN ? (((s.mouseData >> 16) & 0xFFFF) == XBUTTON1 ? 3 : 4)
-                        : avr == Natif.WM_MBUTTONDOWN ? 2 : 0;
+                    int message = wParam.ToInt32();
+                    int bouton = message == Natif.WM_XBUTTONDOWN ? (((s.mouseData >> 16) & 0xFFFF) == XBUTTON1 ? 3 : 4)
+                        : message == Natif.WM_MBUTTONDOWN ? 2 : 0;
 
                     Action<int, int> cap = Capture;
                     if (cap != null && bouton != 0) { Capture = null; cap(0, bouton); return new IntPtr(1); }
 
                     if (bouton != 0 && bouton == Bascule.Souris && etat.LunarDevant) { bascule(); executeur.Reveiller(); }
 
-                    if (avr == Natif.WM_LBUTTONDOWN)
+                    if (message == Natif.WM_LBUTTONDOWN)
                     {
                         bool pris = moteur.AppuiPhysique(etat.Pret);
                         executeur.Reveiller();
                         if (pris) return new IntPtr(1);
                     }
-                    else if (avr == Natif.WM_LBUTTONUP)
+                    else if (message == Natif.WM_LBUTTONUP)
                     {
                         bool pris = moteur.RelachePhysique();
                         executeur.Reveiller();
@@ -452,15 +452,15 @@ internal sealed class Crochets
                     }
                     else if (etat.EnJeu)
                     {
-                        if (avr == Natif.WM_MOUSEWHEEL)
+                        if (message == Natif.WM_MOUSEWHEEL)
                             barre.Molette((short)((s.mouseData >> 16) & 0xFFFF));
-                        else if (avr == Natif.WM_RBUTTONDOWN)
+                        else if (message == Natif.WM_RBUTTONDOWN)
                             barre.BoutonSouris(1);
-                        else if (avr == Natif.WM_MBUTTONDOWN)
+                        else if (message == Natif.WM_MBUTTONDOWN)
                             barre.BoutonSouris(2);
-                        else if (avr == Natif.WM_XBUTTONDOWN)
+                        else if (message == Natif.WM_XBUTTONDOWN)
                             barre.BoutonSouris(((s.mouseData >> 16) & 0xFFFF) == XBUTTON1 ? 3 : 4);
-                        if (avr == Natif.WM_MOUSEWHEEL || avr == Natif.WM_RBUTTONDOWN || avr == Natif.WM_MBUTTONDOWN || avr == Natif.WM_XBUTTONDOWN) executeur.Reveiller();
+                        if (message == Natif.WM_MOUSEWHEEL || message == Natif.WM_RBUTTONDOWN || message == Natif.WM_MBUTTONDOWN || message == Natif.WM_XBUTTONDOWN) executeur.Reveiller();
                     }
                 }
             }
@@ -475,14 +475,14 @@ internal sealed class Crochets
         {
             try
             {
-                int avr = wParam.ToInt32();
+                int message = wParam.ToInt32();
                 Natif.KBDLLHOOKSTRUCT k = (Natif.KBDLLHOOKSTRUCT)Marshal.PtrToStructure(lParam, typeof(Natif.KBDLLHOOKSTRUCT));
                 if ((k.flags & Natif.LLKHF_INJECTED) == 0)
                 {
                     Action<int, int> cap = Capture;
-                    if (cap != null && (avr == Natif.WM_KEYDOWN || avr == Natif.WM_SYSKEYDOWN)) { Capture = null; cap((int)k.vkCode, 0); return new IntPtr(1); }
+                    if (cap != null && (message == Natif.WM_KEYDOWN || message == Natif.WM_SYSKEYDOWN)) { Capture = null; cap((int)k.vkCode, 0); return new IntPtr(1); }
 
-                    if (avr == Natif.WM_KEYDOWN || avr == Natif.WM_SYSKEYDOWN)
+                    if (message == Natif.WM_KEYDOWN || message == Natif.WM_SYSKEYDOWN)
                     {
                         if (Bascule.Vk != 0 && (int)k.vkCode == Bascule.Vk)
                         {
@@ -496,7 +496,7 @@ internal sealed class Crochets
                             executeur.Reveiller();
                         }
                     }
-                    else if (avr == Natif.WM_KEYUP || avr == Natif.WM_SYSKEYUP)
+                    else if (message == Natif.WM_KEYUP || message == Natif.WM_SYSKEYUP)
                     {
                         if (Bascule.Vk != 0 && (int)k.vkCode == Bascule.Vk) basculeBas = false;
                     }
