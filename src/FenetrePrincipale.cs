@@ -133,10 +133,10 @@ namespace ZenroZo
 		protected override void OnHandleCreated(EventArgs e)
 		{
 			base.OnHandleCreated(e);
-			int marge = 1;
+			int sombre = 1;
 			// The result is ignored and a failure is caught; the title bar then keeps its default
 			// look.
-			try { DwmSetWindowAttribute(Handle, 20, ref marge, 4); } catch (Exception) { }
+			try { DwmSetWindowAttribute(Handle, 20, ref sombre, 4); } catch (Exception) { }
 		}
 
 		[DllImport("dwmapi.dll")]
