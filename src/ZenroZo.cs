@@ -103,11 +103,11 @@ internal sealed class Barre
         if (!l.StartsWith(Prefixe, StringComparison.Ordinal)) return;
         int sep = l.IndexOf(':');
         if (sep < 0) return;
-        int case_;
-        if (!int.TryParse(l.Substring(Prefixe.Length, sep - Prefixe.Length), out case_)) return;
+        int numero;
+        if (!int.TryParse(l.Substring(Prefixe.Length, sep - Prefixe.Length), out numero)) return;
         int code;
         if (!int.TryParse(l.Substring(sep + 1).Trim(), out code)) return;
-        if (case_ >= 1 && case_ <= 9) lus[case_ - 1] = code;
+        if (numero >= 1 && numero <= 9) lus[numero - 1] = code;
     }
 
     public string TexteTouches()
@@ -548,10 +548,10 @@ internal static class Curseur
             if (Natif.GetObject(ii.hbmMask, Marshal.SizeOf(typeof(Natif.BITMAP)), out b) == 0) return false;
             int l = b.bmWidth;
             bool sansCouleur = ii.hbmColor == IntPtr.Zero;
-            int h2 = b.bmHeight;
-            int haut = sansCouleur ? h2 / 2 : h2;       // Monochrome : le ET et l'exclusif se suivent dans un même masque.
-            if (l <= 0 || haut <= 0 || l > 512 || h2 > 1024) return false;
-            uint[] m = Pixels(ii.hbmMask, l, h2);
+            int hauteurMasque = b.bmHeight;
+            int haut = sansCouleur ? hauteurMasque / 2 : hauteurMasque;       // Monochrome : le ET et l'exclusif se suivent dans un même masque.
+            if (l <= 0 || haut <= 0 || l > 512 || hauteurMasque > 1024) return false;
+            uint[] m = Pixels(ii.hbmMask, l, hauteurMasque);
             if (m == null) return false;
             if (sansCouleur)                                          // Transparent : ET à 1 et exclusif à 0 partout.
             {
