@@ -131,13 +131,13 @@ internal static class Lwjgl
         t[0x30] = 11;
         t[0xBD] = 12; t[0xBB] = 13; t[0x08] = 14; t[0x09] = 15;
         string rangee1 = "QWERTYUIOP";
-        for (int i = 0; i < rangee1.Length; i++) t[(uint)rangee1[i]] = 16 + i;
+        for (int i = 0; i < rangee1.Length; i++) t[rangee1[i]] = 16 + i;
         t[0xDB] = 26; t[0xDD] = 27; t[0x0D] = 28; t[0xA2] = 29;
         string rangee2 = "ASDFGHJKL";
-        for (int i = 0; i < rangee2.Length; i++) t[(uint)rangee2[i]] = 30 + i;
+        for (int i = 0; i < rangee2.Length; i++) t[rangee2[i]] = 30 + i;
         t[0xBA] = 39; t[0xDE] = 40; t[0xC0] = 41; t[0xA0] = 42; t[0xDC] = 43;
         string rangee3 = "ZXCVBNM";
-        for (int i = 0; i < rangee3.Length; i++) t[(uint)rangee3[i]] = 44 + i;
+        for (int i = 0; i < rangee3.Length; i++) t[rangee3[i]] = 44 + i;
         t[0xBC] = 51; t[0xBE] = 52; t[0xBF] = 53; t[0xA1] = 54; t[0x6A] = 55; t[0xA4] = 56; t[0x20] = 57; t[0x14] = 58;
         for (uint i = 0; i < 10; i++) t[0x70 + i] = 59 + (int)i;
         t[0x90] = 69; t[0x91] = 70; t[0x67] = 71; t[0x68] = 72; t[0x69] = 73;
