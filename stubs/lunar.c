@@ -32,6 +32,12 @@ static void dossiers(char *chemin)
 		}
 }
 
+/* Une prise de main refusée (fenêtre pas encore visible sous openbox) n'arrête pas le jeu. */
+static int ignorer(Display *d, XErrorEvent *e)
+{
+	return 0;
+}
+
 int main(int argc, char **argv)
 {
 	if (argc < 4)
@@ -66,6 +72,7 @@ int main(int argc, char **argv)
 		fprintf(stderr, "pas d'affichage X\n");
 		return 1;
 	}
+	XSetErrorHandler(ignorer);
 	Window f = XCreateSimpleWindow(d, DefaultRootWindow(d), 0, 0, 640, 400, 0, 0, 0x3A5F2A);
 	XClassHint classe = { (char *)"lunarclient", (char *)"GLFW30" };
 	XSetClassHint(d, f, &classe);
